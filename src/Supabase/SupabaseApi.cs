@@ -114,5 +114,3 @@ public sealed class SupabaseApi
         return req;
     }
 }
-
-public enum InsertResult { Ok, Retry, Rejected, AuthNeeded }

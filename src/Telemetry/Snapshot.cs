@@ -78,13 +78,13 @@ public sealed record Snapshot
     public string JobMarket { get; init; } = "";
 
     /// <summary>
-    /// Selects the JobKey format. Bus uses its own key, and Freight and Special leave out the
+    /// Selects the JobKey format. Bus uses its own key, and None and Freight leave out the
     /// config id.
     /// </summary>
     public JobKind JobKind { get; init; }
 
     /// <summary>
-    /// Prefixed to JobKey only for kinds other than Bus, Freight and Special.
+    /// Prefixed to JobKey only for kinds other than Bus, None and Freight.
     /// </summary>
     public string JobConfigId { get; init; } = "";
 
@@ -110,7 +110,7 @@ public sealed record Snapshot
     /// </summary>
     public string JobKey => JobKind == JobKind.Bus
         ? $"bus_job:{DstCityId}|{Attr("bus.stages.count")}|{PlannedDistanceKm}"
-        : $"{(JobKind is JobKind.Freight or JobKind.Special ? "" : JobConfigId + ":")}{CargoId}|{SrcCityId}|{SrcCompany}|{DstCityId}|{DstCompany}|{Income}";
+        : $"{(JobKind is JobKind.None or JobKind.Freight ? "" : JobConfigId + ":")}{CargoId}|{SrcCityId}|{SrcCompany}|{DstCityId}|{DstCompany}|{Income}";
 
     /// <summary>
     /// The struct is passed as a read-only reference, so the large frame is not copied per call.

@@ -62,7 +62,7 @@ public sealed class TelemetryReader : IDisposable
                         snap = snap with { SdkActive = false };
                         Close();
                     }
-                    SetState(active ? ReaderState.Playing : ReaderState.Waiting);
+                    SetState(active ? ReaderState.Connected : ReaderState.GameClosed);
                     Last = snap;
                     OnSnapshot?.Invoke(snap);
                 }

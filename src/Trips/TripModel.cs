@@ -126,3 +126,39 @@ public sealed class TripDraft
     public List<Dictionary<string, object?>> EventosJuego { get; set; } = new();
     public List<int> EtapasSalidas { get; set; } = new();
 }
+
+/// <summary>
+/// Parada de un viaje de autobús (o evento del juego, o detención), guardada en el
+/// borrador y subida dentro de datos_extra.paradas.
+/// </summary>
+public sealed class Parada
+{
+    /// <summary>"juego" (salida/llegada del trabajo), "evento" o "detenido".</summary>
+    [JsonPropertyName("fuente")] public string Fuente { get; set; } = "";
+    [JsonPropertyName("evento")] public string? Evento { get; set; }
+    [JsonPropertyName("ciudad")] public string? Ciudad { get; set; }
+    [JsonPropertyName("datos")] public Dictionary<string, string>? Datos { get; set; }
+    [JsonPropertyName("x")] public double X { get; set; }
+    [JsonPropertyName("z")] public double Z { get; set; }
+    [JsonPropertyName("km")] public double Km { get; set; }
+    [JsonPropertyName("hora_utc")] public DateTime HoraUtc { get; set; }
+    /// <summary>Solo en las detenciones: segundos parado.</summary>
+    [JsonPropertyName("duracion_s")] public int? DuracionS { get; set; }
+}
+
+/// <summary>
+/// Viaje terminado tal y como lo guarda el historial local y la cola de subida.
+/// </summary>
+public sealed class LocalTrip
+{
+    /// <summary>Nombre de su fichero en la carpeta de pendientes.</summary>
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public TripRow Row { get; set; } = new();
+    /// <summary>
+    /// Usuario que tenía la sesión al empezar el viaje; null si no había ninguna.
+    /// </summary>
+    public string? Owner { get; set; }
+    public UploadStatus Status { get; set; }
+    /// <summary>Motivo de no subirlo, o el último error al intentarlo.</summary>
+    public string? Note { get; set; }
+}

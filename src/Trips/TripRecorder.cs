@@ -655,7 +655,7 @@ public sealed class TripRecorder
             _ => null,
         };
 
-        var item = new LocalTrip { Row = row, Owner = d.Owner, Status = skip is null ? UploadStatus.Pending : UploadStatus.Skipped, Note = skip };
+        var item = new LocalTrip { Row = row, Owner = d.Owner, Status = skip is null ? UploadStatus.Pending : UploadStatus.NotUploaded, Note = skip };
         Log.Info($"Viaje terminado ({outcome}, {TipoTrabajo(d.Kind)}): {row.RutaOrigen} → {row.RutaDestino}, {row.KmRecorridos} km, ganancia {row.Ganancia}. {skip}");
 
         LastResult = outcome switch
