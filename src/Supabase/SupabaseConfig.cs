@@ -7,7 +7,11 @@ namespace PELDENIX.Tracker2.Supabase;
 /// </summary>
 public sealed class SupabaseConfig
 {
-    public const string Url = "https://YOUR_PROJECT_REF.supabase.co";
+    /// <summary>
+    /// SUPABASE_URL, when set, points the tracker at another server (the stand-in in stubs/).
+    /// </summary>
+    public static readonly string Url =
+        Environment.GetEnvironmentVariable("SUPABASE_URL") ?? "https://YOUR_PROJECT_REF.supabase.co";
     public const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
     public const string WebUrl = "https://tracker-web.example";
 }
