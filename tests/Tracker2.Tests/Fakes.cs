@@ -12,9 +12,11 @@ namespace PELDENIX.Tracker2.Tests;
 public sealed class FakeServer(Func<HttpRequestMessage, string, (int code, string body)> answer) : HttpMessageHandler
 {
     public List<string> Inserted { get; } = new();
+    public bool Offline { get; set; }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
     {
+        if (Offline) throw new HttpRequestException("sin red");
         var body = r.Content is null ? "" : await r.Content.ReadAsStringAsync(ct);
         var (code, text) = answer(r, body);
         if (r.Method == HttpMethod.Post && r.RequestUri!.AbsolutePath == "/rest/v1/viajes" && code < 300) Inserted.Add(body);
