@@ -71,7 +71,7 @@ public sealed class SupabaseApi
     {
         var token = await _auth.GetAccessTokenAsync();
         if (token == null || _auth.UserId == null) return null;
-        return await GetAsync<JsonElement>(
+        return await GetAsync<JsonElement?>(
             $"/rest/v1/viajes?conductor_id=eq.{_auth.UserId}&select={HistorySelect}&order=fecha_fin.desc&limit={limit}", token);
     }
 

@@ -84,7 +84,10 @@ public sealed class SupabaseAuth
             // The in-memory session is used first and the saved file only as a fallback.
             refreshToken ??= Current?.RefreshToken ?? TokenStore.Load();
             if (string.IsNullOrEmpty(refreshToken)) return false;   // no refresh token to refresh with — nothing changed
+            var held = Current;
             var (s, error) = await TokenAsync("refresh_token", new { refresh_token = refreshToken });
+            // A sign-out or sign-in while the request was out wins over its answer.
+            if (Current != held) return false;
             if (s == null)
             {
                 // a connection failure keeps the session; only a real rejection by Auth signs out.

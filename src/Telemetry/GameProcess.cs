@@ -41,6 +41,7 @@ public static class GameProcess
                     return false;
                 }
                 catch { return true; }              // módulos inaccesibles → cuenta como TMP
+                finally { foreach (var p in procs) p.Dispose(); }
             }
         }
         catch { return true; }

@@ -278,12 +278,12 @@ public sealed class TripRecorder
             d.DetenidoDesde ??= now;
             var dur = now - d.DetenidoDesde.Value;
             var ultimaDet = d.Paradas.LastOrDefault(p => p.Fuente == "detenido");
-            // Still stopped after being noted, so the duration keeps growing. If the stop was
-            // merged at 264, this overwrites the earlier stop's duration with the current one.
+            // Still stopped after being noted, so the duration keeps growing. A halt merged into
+            // the earlier stop only raises its duration, never lowers it.
             if (d.DetencionAnotada)
             {
                 // Sigue parado: se actualiza el tiempo total.
-                if (ultimaDet is not null) ultimaDet.DuracionS = (int)dur.TotalSeconds;
+                if (ultimaDet is not null) ultimaDet.DuracionS = Math.Max(ultimaDet.DuracionS ?? 0, (int)dur.TotalSeconds);
             }
             else if (dur >= ParadaMinima && d.Paradas.Count < MaxParadas)
             {

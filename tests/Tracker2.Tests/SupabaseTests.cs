@@ -104,6 +104,7 @@ public sealed class SupabaseTests : TempRoot
         var p = await api.GetProfileAsync();
         Assert.Equal(("Ana", "conductor", "https://truckersmp.com/user/1"), (p!.FullName, p.Role, p.TmpProfile));
         Assert.Equal("Madrid", (await api.GetHistoryAsync())!.Value[0].GetProperty("ruta_origen").GetString());
+        Assert.Null(await api.GetHistoryAsync(5));
     }
 
     [Fact]
