@@ -73,5 +73,5 @@ public struct JJShared
     /// <summary>
     /// 32 × 424-byte JJEvent = 13,568 bytes.
     /// </summary>
-    [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public JJEvent[] Events;   // 32 slots
+    [MarshalAs(UnmanagedType.ByValArray, SizeConst = SharedLayout.EventRing)] public JJEvent[] Events;   // 32 slots
 }

@@ -16,7 +16,7 @@ public sealed class TelemetryReader : IDisposable
     /// <summary>
     /// Reused on every read; its length is the minimum block size that TryOpen and Parse accept.
     /// </summary>
-    private readonly byte[] _buffer = new byte[20968];
+    private readonly byte[] _buffer = new byte[SharedLayout.ExpectedSize];
 
     public TimeSpan Interval { get; set; } = TimeSpan.FromMilliseconds(250);
     public event Action<Snapshot>? OnSnapshot;
@@ -85,10 +85,10 @@ public sealed class TelemetryReader : IDisposable
         if (!OperatingSystem.IsWindows()) return false;
         try
         {
-            _mmf = MemoryMappedFile.OpenExisting("Local\\PELDENIXTelemetryV2", MemoryMappedFileRights.Read);
+            _mmf = MemoryMappedFile.OpenExisting(SharedLayout.MapName, MemoryMappedFileRights.Read);
             _view = _mmf.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
             // capacidad mínima: el struct de esta versión
-            if (_view.Capacity < 20968) { Close(); return false; }
+            if (_view.Capacity < SharedLayout.ExpectedSize) { Close(); return false; }
             return true;
         }
         catch (FileNotFoundException) { Close(); return false; }
@@ -103,12 +103,12 @@ public sealed class TelemetryReader : IDisposable
         // skipped.
         for (int i = 0; i < 8; i++)
         {
-            uint seq1 = view.ReadUInt32(8);
+            uint seq1 = view.ReadUInt32(SharedLayout.SeqOffset);
             if ((seq1 & 1) != 0) { Thread.SpinWait(50); continue; }
             view.ReadArray(0, _buffer, 0, _buffer.Length);
             // Keeps the second counter read from moving ahead of the block copy.
             Thread.MemoryBarrier();
-            uint seq2 = view.ReadUInt32(8);
+            uint seq2 = view.ReadUInt32(SharedLayout.SeqOffset);
             if (seq1 == seq2) return Parse(_buffer, out data);
         }
         return false;
@@ -117,11 +117,11 @@ public sealed class TelemetryReader : IDisposable
     public static bool Parse(byte[] bytes, out JJShared data)
     {
         data = default;
-        if (bytes.Length < 20968) return false;
+        if (bytes.Length < SharedLayout.ExpectedSize) return false;
         // The first uint must match the expected header and the second the layout version 3;
         // anything else is rejected.
-        if (BitConverter.ToUInt32(bytes, 0) != 843729494u) return false;
-        if (BitConverter.ToUInt32(bytes, 4) != 3u) return false;
+        if (BitConverter.ToUInt32(bytes, 0) != SharedLayout.Magic) return false;
+        if (BitConverter.ToUInt32(bytes, 4) != SharedLayout.Version) return false;
         // Pinned so the array address stays fixed while the struct is marshalled from it.
         var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
         try { data = Marshal.PtrToStructure<JJShared>(handle.AddrOfPinnedObject()); }
