@@ -16,8 +16,8 @@ public struct JJEvent
     /// </summary>
     public uint Number;
     public EventType Type;
-    public byte FlagA;
-    public byte FlagB;
+    public byte AutoPark;
+    public byte AutoLoad;
     public byte Pad;
     public long Amount;
     public int Xp;

@@ -124,11 +124,11 @@ public sealed record Snapshot
         {
             foreach (JJEvent e in s.Events)
             {
-                // Slots with number 0 or type 0 are treated as unused and dropped, so Events holds
+                // Slots with number 0 or type None are treated as unused and dropped, so Events holds
                 // only filled entries.
-                if (e.Number == 0 || (byte)e.Type == 0) continue;
+                if (e.Number == 0 || e.Type == EventType.None) continue;
                 ring.Add(new GameEvent(e.Number, e.Type, e.Amount, e.Xp, e.DistanceKm, e.CargoDamage,
-                    e.FlagA != 0, e.FlagB != 0,
+                    e.AutoPark != 0, e.AutoLoad != 0,
                     SharedLayout.Str(e.TextA), SharedLayout.Str(e.TextB), SharedLayout.Str(e.EventId),
                     SharedLayout.Attrs(SharedLayout.Str(e.Raw), ';')));
             }
