@@ -161,7 +161,7 @@ public sealed class TripRecorder
                 _finishedKey = null;
                 if (_draft is not null)
                 {
-                    // The clock starts at the first snapshot with no job and is reset at 133
+                    // The clock starts at the first snapshot with no job and is reset
                     // whenever the job shows up again. The job must stay missing for more than 6 s
                     // in a row.
                     _jobGoneSince ??= now;
@@ -324,12 +324,12 @@ public sealed class TripRecorder
     /// <summary>
     /// A missing key gives "", which is why callers test for "" to mean absent.
     /// </summary>
-    private static string A(IReadOnlyDictionary<string, string> a, string key)
+    private static string Attr(IReadOnlyDictionary<string, string> a, string key)
         => a.TryGetValue(key, out var v) ? v : "";
 
     /// <summary>Número de etapas del autobús (bus.stages.count); 0 si no hay.</summary>
     public static int EtapasBus(IReadOnlyDictionary<string, string> a)
-        => int.TryParse(A(a, "bus.stages.count"), out var n) ? n : 0;
+        => int.TryParse(Attr(a, "bus.stages.count"), out var n) ? n : 0;
 
     private static void TrackParadasBus(TripDraft d, Snapshot s, DateTime now)
     {
@@ -344,32 +344,31 @@ public sealed class TripRecorder
             // Snapshots repeat the same attributes, so each stage is recorded once, and only after
             // its actual departure time appears.
             if (d.EtapasSalidas.Contains(i)) continue;
-            var salida = s.JobAttrs;
-            if (A(salida, $"source_stop.departure_time.actual[{i}]") == "") continue;
+            if (Attr(s.JobAttrs, $"source_stop.departure_time.actual[{i}]") == "") continue;
             d.EtapasSalidas.Add(i);
             var datos = new Dictionary<string, string>
             {
-                ["id"] = A(salida, $"source_stop.id[{i}]"),
-                ["tipo"] = A(salida, $"source_stop.type[{i}]"),
-                ["suben"] = A(salida, $"source_stop.entering_passengers.planned[{i}]"),
-                ["salida_prevista"] = A(salida, $"source_stop.departure_time.planned[{i}]"),
-                ["salida_real"] = A(salida, $"source_stop.departure_time.actual[{i}]"),
+                ["id"] = Attr(s.JobAttrs, $"source_stop.id[{i}]"),
+                ["tipo"] = Attr(s.JobAttrs, $"source_stop.type[{i}]"),
+                ["suben"] = Attr(s.JobAttrs, $"source_stop.entering_passengers.planned[{i}]"),
+                ["salida_prevista"] = Attr(s.JobAttrs, $"source_stop.departure_time.planned[{i}]"),
+                ["salida_real"] = Attr(s.JobAttrs, $"source_stop.departure_time.actual[{i}]"),
             };
             // Passengers leaving at stage i's source stop are planned as the destination of stage
             // i - 1. Stage 2, for example, reads leaving_passengers.planned[1].
-            if (i > 0) datos["bajan"] = A(salida, $"destination_stop.leaving_passengers.planned[{i - 1}]");
+            if (i > 0) datos["bajan"] = Attr(s.JobAttrs, $"destination_stop.leaving_passengers.planned[{i - 1}]");
             d.Paradas.Add(new Parada
             {
                 Fuente = "juego",
                 Evento = "salida",
-                Ciudad = NullIfEmpty(A(salida, $"source_stop.name[{i}]")),
+                Ciudad = NullIfEmpty(Attr(s.JobAttrs, $"source_stop.name[{i}]")),
                 Datos = datos.Where(kv => kv.Value != "").ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal),
                 X = Math.Round(s.X, 1),
                 Z = Math.Round(s.Z, 1),
                 Km = Math.Round(d.Km, 1),
                 HoraUtc = now,
             });
-            Log.Info($"Parada de bus {i + 1}: {A(s.JobAttrs, $"source_stop.name[{i}]")}");
+            Log.Info($"Parada de bus {i + 1}: {Attr(s.JobAttrs, $"source_stop.name[{i}]")}");
         }
     }
 
@@ -378,15 +377,15 @@ public sealed class TripRecorder
         var etapas = Math.Max(EtapasBus(d.JobAttrs), 1);
         // With 3 stages, the final stop is read from index 2.
         var last = etapas - 1;
-        var nombre = A(d.JobAttrs, $"destination_stop.name[{last}]");
+        var nombre = Attr(d.JobAttrs, $"destination_stop.name[{last}]");
         // A final stop is added only if at least one departure from the game was recorded.
         if (!d.Paradas.Any(p => p.Fuente == "juego")) return;
         var datos = new Dictionary<string, string>
         {
-            ["id"] = A(d.JobAttrs, $"destination_stop.id[{last}]"),
-            ["tipo"] = A(d.JobAttrs, $"destination_stop.type[{last}]"),
-            ["bajan"] = A(d.JobAttrs, $"destination_stop.leaving_passengers.planned[{last}]"),
-            ["llegada_prevista"] = A(d.JobAttrs, $"destination_stop.arrival_time.planned[{last}]"),
+            ["id"] = Attr(d.JobAttrs, $"destination_stop.id[{last}]"),
+            ["tipo"] = Attr(d.JobAttrs, $"destination_stop.type[{last}]"),
+            ["bajan"] = Attr(d.JobAttrs, $"destination_stop.leaving_passengers.planned[{last}]"),
+            ["llegada_prevista"] = Attr(d.JobAttrs, $"destination_stop.arrival_time.planned[{last}]"),
         };
         d.Paradas.Add(new Parada
         {
@@ -618,7 +617,7 @@ public sealed class TripRecorder
                 // Unparseable passenger counts add 0.
                 row.DatosExtra["pasajeros_previstos"] = Enumerable.Range(0, etapas)
                     .Sum(i => int.TryParse(
-                            A(d.JobAttrs, $"source_stop.entering_passengers.planned[{i}]"), out var n)
+                            Attr(d.JobAttrs, $"source_stop.entering_passengers.planned[{i}]"), out var n)
                         ? n : 0);
             }
             if (e?.Attrs is { } fin)
