@@ -12,7 +12,6 @@ using PELDENIX.Tracker2.Trips;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using MediaColor = System.Windows.Media.Color;
-using Colors = System.Windows.Media.Colors;
 
 namespace PELDENIX.Tracker2;
 
@@ -305,7 +304,7 @@ public sealed class MainWindow : Window
             settings = App.Settings,
             live = t is { SdkActive: true } ? new
             {
-                game = t.Game == PELDENIX.Tracker2.Telemetry.GameId.Ats ? "ats" : "ets2",
+                game = t.Game == GameId.Ats ? "ats" : "ets2",
                 paused = t.Paused,
                 speed = t.SpeedKmh, limit = t.SpeedLimitKmh,
                 fuel = t.FuelL, fuelCap = t.FuelCapacityL, fuelAvg = t.FuelAvgL100,
@@ -322,7 +321,7 @@ public sealed class MainWindow : Window
             // el trabajo en curso
             trip = d is null ? null : new
             {
-                game = d.Game == PELDENIX.Tracker2.Telemetry.GameId.Ats ? "ats" : "ets2",
+                game = d.Game == GameId.Ats ? "ats" : "ets2",
                 origin = d.Origin, originCompany = d.OriginCompany,
                 destination = d.Destination, destinationCompany = d.DestinationCompany,
                 cargo = d.Cargo, massKg = d.CargoMassKg, income = d.Income,
